@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TesoVoiceLauncher;
+
+public partial class App : Application
+{
+}
