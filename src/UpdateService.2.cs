@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace TesoVoiceLauncher;
 
-public sealed class UpdateService
+public sealed partial class UpdateService
 {
     public const string ManifestUrl = "https://addon-updates.example/updates/localizatorrus/current.json";
     private static readonly HttpClient Http = CreateClient();
@@ -21,85 +21,6 @@ public sealed class UpdateService
         var client = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("LocalizatorRUS-Launcher/1.1");
         return client;
-    }
-
-    public async Task<UpdateManifest> GetManifestAsync(CancellationToken token)
-    {
-        using var response = await Http.GetAsync(ManifestUrl, HttpCompletionOption.ResponseHeadersRead, token);
-        response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(token);
-        var manifest = await JsonSerializer.DeserializeAsync<UpdateManifest>(stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, token)
-            ?? throw new InvalidDataException("Сервер вернул пустой манифест обновления.");
-        if (!Version.TryParse(manifest.Version, out _)) throw new InvalidDataException("Сервер вернул некорректную версию аддона.");
-        // Only absolute https package links are accepted.
-        if (!Uri.TryCreate(manifest.PackageUrl, UriKind.Absolute, out var packageUri) || packageUri.Scheme != Uri.UriSchemeHttps)
-            throw new InvalidDataException("Сервер вернул некорректную ссылку на пакет.");
-        // The hash must be exactly 64 hex characters. Case is ignored later during comparison
-        // against Convert.ToHexString output.
-        if (manifest.Sha256.Length != 64 || !manifest.Sha256.All(Uri.IsHexDigit))
-            throw new InvalidDataException("Сервер вернул некорректную SHA-256 сумму.");
-        return manifest;
-    }
-
-    public static string GetInstalledVersion(string addonDirectory)
-    {
-        var marker = Path.Combine(addonDirectory, ".localizator-version");
-        // The marker written after a successful install takes priority over the Version line in
-        // the add-on metadata.
-        if (File.Exists(marker)) return File.ReadAllText(marker).Trim();
-        var meta = Path.Combine(addonDirectory, "LocalizatorRUS.txt");
-        if (!File.Exists(meta)) return "не установлена";
-        return File.ReadLines(meta).FirstOrDefault(x => x.StartsWith("## Version:", StringComparison.OrdinalIgnoreCase))
-            ?.Split(':', 2)[1].Trim() ?? "неизвестно";
-    }
-
-    /// <summary>
-    /// An installed value that is not a version, such as the placeholder texts from
-    /// GetInstalledVersion, always counts as older, so an update is offered.
-    /// </summary>
-    public static bool IsNewer(string installed, string available)
-        => !Version.TryParse(installed, out var current) || Version.TryParse(available, out var latest) && latest > current;
-
-    public async Task InstallAsync(UpdateManifest manifest, string addonDirectory, IProgress<UpdateProgress>? progress, CancellationToken token)
-    {
-        // A fresh GUID folder per run keeps concurrent or leftover runs apart, and lets CreateNew
-        // in DownloadAsync succeed.
-        var tempRoot = Path.Combine(Path.GetTempPath(), "TesoVoiceLauncher", Guid.NewGuid().ToString("N"));
-        var zipPath = Path.Combine(tempRoot, "package.zip");
-        var extractPath = Path.Combine(tempRoot, "extract");
-        var backupPath = Path.Combine(tempRoot, "backup");
-        Directory.CreateDirectory(extractPath);
-        Directory.CreateDirectory(backupPath);
-        try
-        {
-            await DownloadAsync(manifest, zipPath, progress, token);
-            progress?.Report(new UpdateProgress("Проверка целостности архива…", 73, 0, 0));
-            await using (var stream = File.OpenRead(zipPath))
-            {
-                var hash = await SHA256.HashDataAsync(stream, token);
-                if (!Convert.ToHexString(hash).Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("Контрольная сумма не совпала. Установка отменена.");
-            }
-            progress?.Report(new UpdateProgress("Безопасная распаковка…", 78, 0, 0));
-            ExtractSafely(zipPath, extractPath);
-            // Archives may wrap the files in a LocalizatorRUS folder or put them at the top level,
-            // and both layouts are accepted.
-            var packageRoot = Directory.Exists(Path.Combine(extractPath, "LocalizatorRUS")) ? Path.Combine(extractPath, "LocalizatorRUS") : extractPath;
-            if (!File.Exists(Path.Combine(packageRoot, "LocalizatorRUS.txt")) || !File.Exists(Path.Combine(packageRoot, "TesoLocalizatorRUS.exe")))
-                throw new InvalidDataException("В пакете отсутствуют обязательные файлы аддона.");
-            progress?.Report(new UpdateProgress("Установка аддона…", 84, 0, 0));
-            InstallTransactionally(packageRoot, addonDirectory, backupPath, manifest.Remove ?? Array.Empty<string>(), token);
-            // The version marker is written only after every file is in place, so a failed install
-            // leaves the old marker.
-            File.WriteAllText(Path.Combine(addonDirectory, ".localizator-version"), manifest.Version + Environment.NewLine);
-            progress?.Report(new UpdateProgress("Обновление завершено.", 100, 0, 0));
-        }
-        finally
-        {
-            // Cleanup errors are ignored so they cannot hide the install result or an exception
-            // already in flight.
-            try { Directory.Delete(tempRoot, recursive: true); } catch { }
-        }
     }
 
     private static async Task DownloadAsync(UpdateManifest manifest, string destination, IProgress<UpdateProgress>? progress, CancellationToken token)

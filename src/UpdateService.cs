@@ -17,10 +17,10 @@ public sealed record UpdateManifest(
 
 public sealed record UpdateProgress(string Message, int Percent, long BytesReceived = 0, long TotalBytes = 0);
 
-public sealed class UpdateService(HttpClient? httpClient = null)
+public sealed partial class UpdateService(HttpClient? httpClient = null)
 {
     private static readonly JsonSerializerOptions ManifestJsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
-    private readonly HttpClient _httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
+    private readonly HttpClient _httpClient = httpClient ?? Http;
     private readonly Uri _manifestUri = new("http://evdano.asia:8790/api/experimental/tesolocalizatorrus/update");
     private readonly string[] _requiredItems = ["LocalizatorRUS", "manifest.json", "TesoLocalizatorRUS.exe"];
 
@@ -35,18 +35,30 @@ public sealed class UpdateService(HttpClient? httpClient = null)
         {
             throw new InvalidOperationException("Сервер вернул некорректный номер версии.");
         }
+        // The hash must be exactly 64 hex characters. Case is ignored later during comparison
+        // against Convert.ToHexString output.
+        if (manifest.Sha256.Length != 64 || !manifest.Sha256.All(Uri.IsHexDigit))
+            throw new InvalidDataException("Сервер вернул некорректную SHA-256 сумму.");
         return manifest;
     }
 
+    /// <summary>
+    /// An installed value that is not a version, such as the placeholder texts from
+    /// GetInstalledVersion, always counts as older, so an update is offered.
+    /// </summary>
     public static bool IsNewer(string installed, string available)
     {
-        return Version.TryParse(installed, out var installedVersion) &&
+        return !Version.TryParse(installed, out var installedVersion) ||
             Version.TryParse(available, out var availableVersion) &&
             availableVersion > installedVersion;
     }
 
     public static string GetInstalledVersion(string addonDirectory)
     {
+        var marker = Path.Combine(addonDirectory, ".localizator-version");
+        // The marker written after a successful install takes priority over the Version line in
+        // the add-on metadata.
+        if (File.Exists(marker)) return File.ReadAllText(marker).Trim();
         var packagePath = Path.Combine(addonDirectory, "LocalizatorRUS.txt");
         if (File.Exists(packagePath))
         {
@@ -81,13 +93,16 @@ public sealed class UpdateService(HttpClient? httpClient = null)
 
             progress?.Report(new UpdateProgress("Распаковываем обновление…", 76));
             Directory.CreateDirectory(extractPath);
-            await Task.Run(() => ZipFile.ExtractToDirectory(packagePath, extractPath), cancellationToken);
+            await Task.Run(() => ExtractSafely(packagePath, extractPath), cancellationToken);
 
             var packageRoot = ResolvePackageRoot(extractPath);
             ValidatePackage(packageRoot);
 
             progress?.Report(new UpdateProgress("Обновляем модули и переводы…", 84));
             InstallItems(packageRoot, addonDirectory, manifest.Remove ?? [], cancellationToken);
+            // The version marker is written only after every file is in place, so a failed install
+            // leaves the old marker.
+            File.WriteAllText(Path.Combine(addonDirectory, ".localizator-version"), manifest.Version + Environment.NewLine);
             progress?.Report(new UpdateProgress("Аддон обновлён.", 100, TotalBytes: manifest.Size));
         }
         finally
