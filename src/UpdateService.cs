@@ -103,7 +103,7 @@ public sealed partial class UpdateService(HttpClient? httpClient = null)
             // The version marker is written only after every file is in place, so a failed install
             // leaves the old marker.
             File.WriteAllText(Path.Combine(addonDirectory, ".localizator-version"), manifest.Version + Environment.NewLine);
-            progress?.Report(new UpdateProgress("Аддон обновлён.", 100, TotalBytes: manifest.Size));
+            progress?.Report(new UpdateProgress("Аддон обновлён.", 100, BytesReceived: manifest.Size, TotalBytes: manifest.Size));
         }
         finally
         {
