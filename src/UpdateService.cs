@@ -22,7 +22,7 @@ public sealed partial class UpdateService(HttpClient? httpClient = null)
     private static readonly JsonSerializerOptions ManifestJsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
     private readonly HttpClient _httpClient = httpClient ?? Http;
     private readonly Uri _manifestUri = new("http://evdano.asia:8790/api/experimental/tesolocalizatorrus/update");
-    private readonly string[] _requiredItems = ["LocalizatorRUS", "manifest.json", "TesoLocalizatorRUS.exe"];
+    private readonly string[] _requiredItems = ["LocalizatorRUS", "manifest.json", "LICENSE", "TesoLocalizatorRUS.exe"];
 
     public async Task<UpdateManifest> GetManifestAsync(CancellationToken cancellationToken)
     {

@@ -77,7 +77,7 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task InstallRefusesWrongHashEscapingRemoveAndPackageWithoutProgram()
+    public async Task InstallRefusesWrongHashEscapingRemoveAndIncompletePackage()
     {
         var zip = BuildZip();
         var service = Service(_ => Ok(zip));
@@ -89,9 +89,13 @@ public sealed class UpdateServiceTests : IDisposable
         var escaping = Manifest(zip) with { Remove = ["../x"] };
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.InstallAsync(escaping, _addon, null, CancellationToken.None));
 
-        var withoutProgram = BuildZip(withProgram: false);
-        var noProgramService = Service(_ => Ok(withoutProgram));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => noProgramService.InstallAsync(Manifest(withoutProgram), _addon, null, CancellationToken.None));
+        foreach (var missing in new[] { "TesoLocalizatorRUS.exe", "LICENSE" })
+        {
+            var incomplete = BuildZip(without: missing);
+            var incompleteService = Service(_ => Ok(incomplete));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => incompleteService.InstallAsync(Manifest(incomplete), _addon, null, CancellationToken.None));
+            Assert.False(File.Exists(Path.Combine(_addon, "manifest.json")));
+        }
         Assert.Equal("не установлена", UpdateService.GetInstalledVersion(_addon));
     }
 
@@ -130,14 +134,13 @@ public sealed class UpdateServiceTests : IDisposable
 
     private static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
-    private static byte[] BuildZip(bool withProgram = true)
+    private static byte[] BuildZip(string? without = null)
     {
         using var memory = new MemoryStream();
         using (var archive = new ZipArchive(memory, ZipArchiveMode.Create))
         {
-            var files = new List<string> { "LocalizatorRUS/LocalizatorRUS.txt", "manifest.json", "LICENSE" };
-            if (withProgram) files.Add("TesoLocalizatorRUS.exe");
-            foreach (var name in files)
+            string[] files = ["LocalizatorRUS/LocalizatorRUS.txt", "manifest.json", "LICENSE", "TesoLocalizatorRUS.exe"];
+            foreach (var name in files.Where(name => name != without))
             {
                 using var writer = new StreamWriter(archive.CreateEntry(name).Open());
                 writer.Write("text");
