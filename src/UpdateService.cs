@@ -59,10 +59,10 @@ public sealed partial class UpdateService(HttpClient? httpClient = null)
         // The marker written after a successful install takes priority over the Version line in
         // the add-on metadata.
         if (File.Exists(marker)) return File.ReadAllText(marker).Trim();
-        var packagePath = Path.Combine(addonDirectory, "LocalizatorRUS.txt");
-        if (File.Exists(packagePath))
+        var metadataPath = Path.Combine(addonDirectory, "LocalizatorRUS.txt");
+        if (File.Exists(metadataPath))
         {
-            foreach (var line in File.ReadLines(packagePath))
+            foreach (var line in File.ReadLines(metadataPath))
             {
                 if (line.StartsWith("## Version:", StringComparison.OrdinalIgnoreCase))
                 {
@@ -129,16 +129,16 @@ public sealed partial class UpdateService(HttpClient? httpClient = null)
                 progress?.Report(new UpdateProgress($"Возобновляем загрузку с {FormatSize(offset)}", SizePercent(offset, manifest.Size)));
             }
 
-            using var source = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-            if (offset > 0 && source.StatusCode != System.Net.HttpStatusCode.PartialContent)
+            using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            if (offset > 0 && response.StatusCode != System.Net.HttpStatusCode.PartialContent)
             {
                 offset = 0;
                 if (File.Exists(destinationPath)) File.Delete(destinationPath);
             }
-            source.EnsureSuccessStatusCode();
+            response.EnsureSuccessStatusCode();
 
-            var total = Math.Max(manifest.Size, source.Content.Headers.ContentRange?.Length ?? manifest.Size);
-            await using var input = await source.Content.ReadAsStreamAsync(cancellationToken);
+            var total = Math.Max(manifest.Size, response.Content.Headers.ContentRange?.Length ?? manifest.Size);
+            await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
             await using var output = new FileStream(destinationPath, FileMode.Append, FileAccess.Write, FileShare.None, 1024 * 64);
             var buffer = new byte[1024 * 64];
             var bytesReceived = offset;
